@@ -15,14 +15,14 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
     public class ApiEncryptClient
     {
         private readonly int DefaultApiTimeout = 3000;
-        private readonly string APIURL = "https://api.weixin.qq.com/";
+        private readonly string APIURL = Commons.Common.GetSettingsValue(Commons.ConfigSettingsEnums.APIURL);
 
         private readonly ApiInfo _apiInfo;
         public readonly JsonSerializerSettings jsetting;
 
         private static readonly string client_id = "YOUR_COMPONENT_APPID";
 
-        private static readonly string RootUrl = "http://auth.example/WeChatAuthorization/WeChat";
+        private static readonly string RootUrl = Commons.Common.GetSettingsValue(Commons.ConfigSettingsEnums.RootUrl);
 
         /// <summary>
         /// 拥有完整信息的api客户端
@@ -198,9 +198,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
         {
             Common.Common.CallApiSuccess(_apiInfo.SellerNo, "微信视频号小店", method);
 
-            // SessionKey is decoded again here, so the token placed in the URL has passed through
-            // Decode once more than the value held in _apiInfo.
-            var re_url = $"{this.APIURL}{method}?access_token={Commons.Common.Decode(_apiInfo.SessionKey, GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI)}";
+            var re_url = $"{this.APIURL}{method}?access_token={_apiInfo.SessionKey}";
 
             var responseString = Commons.Common.PostHttpResponse(re_url, sendRequest);
             if (UstomConvert.ToBool(Commons.Common.GetSettingsValue(Commons.ConfigSettingsEnums.ShowDebugInfo)))
@@ -290,7 +288,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
 
             string componentAccessToken = Commons.Common.PostHttpResponse(RootUrl + "/ComponentAccessToken", "{}");
 
-            string url = "https://api.weixin.qq.com/cgi-bin/component/api_authorizer_token?component_access_token=" + componentAccessToken;
+            string url = APIURL + "cgi-bin/component/api_authorizer_token?component_access_token=" + componentAccessToken;
 
             var obj = new
             {
