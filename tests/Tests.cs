@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using System;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
