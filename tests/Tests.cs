@@ -106,9 +106,10 @@ namespace Torvoza.Brineren.Tests
         {
             var apiInfo = PlainKeys();
             apiInfo.SessionKeyExpireTime = DateTime.MinValue;
-            var renewals = StandIn.Sql("SELECT COUNT(*) FROM ApiCallLog WHERE Method = 'refresh_token'");
+            const string renewalCount = "SELECT COUNT(*) FROM ApiCallLog WHERE Method = 'refresh_token'";
+            var renewals = StandIn.Sql(renewalCount);
             Assert.Equal("张三", new ApiEncryptClient(apiInfo).Decrypt("3700000002").ReceiverName);
-            Assert.Equal(renewals, StandIn.Sql("SELECT COUNT(*) FROM ApiCallLog WHERE Method = 'refresh_token'"));
+            Assert.Equal(renewals, StandIn.Sql(renewalCount));
         }
 
         [Fact]
