@@ -86,7 +86,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
                         tel_number = ""
                     }
                 };
-                responseObj = UstomConvert.JsonToAnonymousType(s, responseObj);
+                responseObj = CustomConvert.JsonToAnonymousType(s, responseObj);
                 if (responseObj.errcode == 0)
                 {
                     return new orderSensitiveInfo()
@@ -150,7 +150,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
                     next_key = "",
                     has_more = false,
                 };
-                responseObj = UstomConvert.JsonToAnonymousType(s, responseObj);
+                responseObj = CustomConvert.JsonToAnonymousType(s, responseObj);
                 var orderIDList = new List<string>();
                 if (responseObj.errcode != 0)
                 {
@@ -201,7 +201,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
             var re_url = $"{this.APIURL}{method}?access_token={_apiInfo.SessionKey}";
 
             var responseString = Commons.Common.PostHttpResponse(re_url, sendRequest);
-            if (UstomConvert.ToBool(Commons.Common.GetSettingsValue(Commons.ConfigSettingsEnums.ShowDebugInfo)))
+            if (CustomConvert.ToBool(Commons.Common.GetSettingsValue(Commons.ConfigSettingsEnums.ShowDebugInfo)))
                 Torvoza.Common.Dal.Log.Instance.SaveLog(this.APIURL + method, "请求参数：" + sendRequest + "\r\n返回数据：" + responseString);
             return responseString;
         }
@@ -231,7 +231,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
             try
             {
                 Newtonsoft.Json.Linq.JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject(s) as Newtonsoft.Json.Linq.JObject;
-                if (UstomConvert.ToInt32(jo["errcode"]) != 0)
+                if (CustomConvert.ToInt32(jo["errcode"]) != 0)
                 {
                     Torvoza.Common.Dal.Log.Instance.SaveLog("WeixinVideoShopEntity(RefreshToken)", "刷新授权时间失败:" + jo["errmsg"] + jo["errcode"]);
                     // On an error code the old keys stay in memory and storage, and the caller
@@ -241,17 +241,17 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
 
                 if (jo["authorizer_access_token"] != null)
                 {
-                    _apiInfo.SessionKey = UstomConvert.ToString(jo["authorizer_access_token"]);
+                    _apiInfo.SessionKey = CustomConvert.ToString(jo["authorizer_access_token"]);
                 }
                 if (jo["expires_in"] != null)
                 {
                     // The expiry is counted from the local receive time; expires_in 7200 received
                     // at 10:00 gives 12:00.
-                    _apiInfo.SessionKeyExpireTime = DateTime.Now.AddSeconds(UstomConvert.ToInt32(jo["expires_in"]));
+                    _apiInfo.SessionKeyExpireTime = DateTime.Now.AddSeconds(CustomConvert.ToInt32(jo["expires_in"]));
                 }
                 if (jo["authorizer_refresh_token"] != null)
                 {
-                    _apiInfo.RefreshKey = UstomConvert.ToString(jo["authorizer_refresh_token"]);
+                    _apiInfo.RefreshKey = CustomConvert.ToString(jo["authorizer_refresh_token"]);
                     // The refresh key's lifetime is not in the response, so one year from now is
                     // assumed.
                     _apiInfo.RefreshKeyExpireTime = DateTime.Now.AddYears(1);

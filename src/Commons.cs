@@ -30,7 +30,7 @@ namespace Torvoza.Brineren.Commons
     /// <summary>
     /// Lenient conversions of JSON tokens and setting text.
     /// </summary>
-    public static class UstomConvert
+    public static class CustomConvert
     {
         public static T JsonToAnonymousType<T>(string json, T anonymousTypeObject)
         {
