@@ -4,7 +4,6 @@ using Torvoza.Brineren.Api.Interface;
 using Torvoza.Brineren.Commons;
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 
 namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
 {
@@ -185,8 +184,7 @@ namespace Torvoza.Brineren.Api.WeixinVideoShopSafe
             var method = "channels/ec/order/sensitiveinfo/decode";
             // The order id is joined into the JSON by hand and is not escaped, so it must not
             // contain quotes or backslashes.
-            var s = CallApi(method, "{\"order_id\":\"" + order_id + "\"}");
-            return s;
+            return CallApi(method, "{\"order_id\":\"" + order_id + "\"}");
         }
 
         private string CallApi(string method, IDictionary<string, object> apiParams)
